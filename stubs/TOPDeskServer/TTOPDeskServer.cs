@@ -77,9 +77,9 @@ namespace TOPDeskServer
             }
             if (LPath == "/tas/api/persons")
             {
-                var LStart = int.Parse(aRequest.QueryString["start"] ?? "1");
+                var LStart = int.Parse(aRequest.QueryString["start"] ?? "0");
                 var LPageSize = Math.Min(int.Parse(aRequest.QueryString["page_size"] ?? "10"), 100);
-                return new JArray(mData["persons"].Skip(LStart - 1).Take(LPageSize)).ToString();
+                return new JArray(mData["persons"].Skip(LStart).Take(LPageSize)).ToString();
             }
             if (LPath == "/tas/api/branches")
             {

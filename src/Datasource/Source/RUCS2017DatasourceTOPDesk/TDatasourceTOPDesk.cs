@@ -134,7 +134,7 @@ namespace RUCS2017DatasourceTOPDesk
         }
         protected void AddDatasourceRowsPersons(List<string[]> aList)
         {
-            var LRequest = (HttpWebRequest)WebRequest.Create(mBaseUrl + "tas/api/persons?start=" + (mPersonIndex + 1) + "&page_size=100");
+            var LRequest = (HttpWebRequest)WebRequest.Create(mBaseUrl + "tas/api/persons?start=" + mPersonIndex + "&page_size=100");
             LRequest.Accept = @"application/json";
             LRequest.ContentType = @"application/json";
             LRequest.Method = "GET";
