@@ -27,16 +27,16 @@ namespace RUCS2017DatasourceTOPDesk
         private List<string> mBranches = new List<string>();
         protected override bool AddDatasourceRows(ref int aIndex, int aRequestSize, Nullable<int> aTotal, List<string[]> aList)
         {
-            int LastTime = Environment.TickCount;
+            int LLastTime = Environment.TickCount;
             try
             {
                 while (aList.Count < aRequestSize && !mPersonsDone)
                 {
                     AddDatasourceRowsPersons(aList);
-                    int TimeElapsed = Environment.TickCount;
-                    if (TimeElapsed >= LastTime + 1000)
+                    int LCurrentTime = Environment.TickCount;
+                    if (LCurrentTime >= LLastTime + 1000)
                     {
-                        LastTime = TimeElapsed;
+                        LLastTime = LCurrentTime;
                         FireProgressInfoEvent(TDatasourceStatusEnum.StatusImport, mPersonIndex + mBranchIndex, aTotal);
                     }
                     if (mPersonsDone)
@@ -56,10 +56,10 @@ namespace RUCS2017DatasourceTOPDesk
                 while (aList.Count < aRequestSize && mBranchIndex < mBranches.Count)
                 {
                     AddDatasourceRowsBranch(aList);
-                    int TimeElapsed = Environment.TickCount;
-                    if (TimeElapsed >= LastTime + 1000)
+                    int LCurrentTime = Environment.TickCount;
+                    if (LCurrentTime >= LLastTime + 1000)
                     {
-                        LastTime = TimeElapsed;
+                        LLastTime = LCurrentTime;
                         FireProgressInfoEvent(TDatasourceStatusEnum.StatusImport, mPersonIndex + mBranchIndex, aTotal);
                     }
                     if (mBranchIndex >= mBranches.Count)
