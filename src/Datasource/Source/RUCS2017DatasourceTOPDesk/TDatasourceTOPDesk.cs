@@ -75,7 +75,7 @@ namespace RUCS2017DatasourceTOPDesk
                 return false;
             }
             aIndex = mPersonIndex + mBranchIndex;
-            return (mPersonsDone && mBranchIndex >= mBranches.Count) ? false : true;
+            return !(mPersonsDone && mBranchIndex >= mBranches.Count);
         }
         protected void AddDatasourceRowsBranch(List<string[]> aList)
         {
