@@ -261,11 +261,11 @@ namespace RUCS2017DatasourceTOPDesk
             LRequest.Method = "GET";
             LRequest.Timeout = 60000;
             LRequest.AllowAutoRedirect = false; // Yes, we want to capture the redirecturl that contains the badlogin indication
-            String encoded = System.Convert.ToBase64String(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(mSettings.UserName + ":" + mSettings.Password));
+            String encoded = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(mSettings.UserName + ":" + mSettings.Password));
             LRequest.Headers.Add("Authorization", "Basic " + encoded);
             try
             {
-                var LResponse = (System.Net.HttpWebResponse)LRequest.GetResponse();
+                var LResponse = (HttpWebResponse)LRequest.GetResponse();
                 if (LResponse.StatusCode == HttpStatusCode.Found)
                 {
                     throw new Exception("Unable to log in");
